@@ -71,7 +71,7 @@ namespace DraviTix
         {
             try
             {
-                string api = BuildConfig.ApiUrl;
+                string api = Environment.GetEnvironmentVariable("DRAVITIX_API_URL") ?? BuildConfig.ApiUrl;
                 string baseUrl = api.TrimEnd('/');
 
                 var info = PedirJson(baseUrl + "/update");
