@@ -72,6 +72,6 @@ namespace DraviTix.Stubs
             resp.OutputStream.Write(dados, 0, dados.Length);
         }
 
-        public void Dispose() { try { _http.Stop(); _http.Close(); } catch { } }
+        public void Dispose() { _http.Close(); }
     }
 }
