@@ -39,8 +39,8 @@ namespace DraviTix
             catch { }
             try
             {
-                string p = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Application.ExecutablePath), "logo.png");
-                if (System.IO.File.Exists(p)) _logo = Image.FromFile(p);
+                string p = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "logo.png");
+                if (File.Exists(p)) _logo = Image.FromFile(p);
             }
             catch { }
             return _logo;
@@ -53,7 +53,7 @@ namespace DraviTix
             {
                 var asm = System.Reflection.Assembly.GetExecutingAssembly();
                 using (Stream s = asm.GetManifestResourceStream("DraviTix.logo.png"))
-                using (var ms = new System.IO.MemoryStream())
+                using (var ms = new MemoryStream())
                 {
                     if (s == null) return null;
                     s.CopyTo(ms); return ms.ToArray();
