@@ -123,11 +123,7 @@ namespace DraviTix
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 using (var s = resp.GetResponseStream())
                 using (var sr = new StreamReader(s, Encoding.UTF8))
-                {
-                    string txt = sr.ReadToEnd();
-                    var json = new JavaScriptSerializer().DeserializeObject(txt);
-                    return json as Dictionary<string, object>;
-                }
+                    return new JavaScriptSerializer().DeserializeObject(sr.ReadToEnd()) as Dictionary<string, object>;
             }
             catch { return null; }
         }
